@@ -1,0 +1,11 @@
+namespace ZalvaTix;
+
+internal enum MarkerKind
+{
+  Empty,
+  Info,
+  Installed,
+  Link,
+  Blocked,
+  Malformed
+}

@@ -1,0 +1,8 @@
+namespace ZalvaTix;
+
+internal enum PingAnswer
+{
+  Ours,
+  Foreign,
+  NoAnswer
+}

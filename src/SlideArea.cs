@@ -1,0 +1,9 @@
+namespace ZalvaTix;
+
+internal enum SlideArea
+{
+  OnScreen,
+  Hidden,
+  Unreadable,
+  NotAnEditor
+}

@@ -1,0 +1,8 @@
+namespace ZalvaTix;
+
+internal enum SlideLook
+{
+  Marker,
+  NoMarker,
+  NoAnswer
+}

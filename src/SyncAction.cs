@@ -1,0 +1,9 @@
+namespace ZalvaTix;
+
+internal enum SyncAction
+{
+  Send,
+  Settled,
+  NotOurs,
+  GiveUp
+}

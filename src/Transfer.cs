@@ -1,0 +1,8 @@
+namespace ZalvaTix;
+
+internal enum Transfer
+{
+  DeltaStarted,
+  FullStarted,
+  Stopped
+}

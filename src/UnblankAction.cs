@@ -1,0 +1,8 @@
+namespace ZalvaTix;
+
+internal enum UnblankAction
+{
+  Nothing,
+  ReDrive,
+  ReShow
+}
