@@ -938,9 +938,9 @@ namespace ZalvaTix
             }
             catch { walked = false; markers.Clear(); }
             int paneSlide = paneSlideId;
-            SlideLook look = !walked ? SlideLook.Unreadable : markers.Count > 0 ? SlideLook.Ours : SlideLook.None;
+            SlideLook look = !walked ? SlideLook.NoAnswer : markers.Count > 0 ? SlideLook.Marker : SlideLook.NoMarker;
             if (paneSlide != 0) decks.ObserveSlide(probe, paneSlide, look);
-            if (look == SlideLook.Ours) Connect.PrewarmOverlay();
+            if (look == SlideLook.Marker) Connect.PrewarmOverlay();
             if (markers.Count == 0) return;
 
             // Links past the per-slide cap are badged but not driven.
@@ -1455,7 +1455,7 @@ namespace ZalvaTix
             IntPtr prev = GetWindow(RootOf(owner), GW_HWNDPREV);
             bool hasPrev = prev != IntPtr.Zero;
             bool prevTopmost = hasPrev && (GetWindowLongW(prev, GWL_EXSTYLE) & WS_EX_TOPMOST) != 0;
-            return LogAnchor(owner, BandAnchor.Consider(hasPrev, prevTopmost) == BandPlacement.BelowPrevious ? prev : IntPtr.Zero);
+            return LogAnchor(owner, BandAnchor.Consider(hasPrev, prevTopmost) == AnchorStep.UseThisWindow ? prev : IntPtr.Zero);
         }
 
         static IntPtr LogAnchor(IntPtr owner, IntPtr anchor)

@@ -1,7 +1,28 @@
 using System;
+using System.Diagnostics;
+using System.IO;
 
 namespace ZalvaTix
 {
+    // ---------------------------------------------------------------- manage
+
+    /// The status card, and the ZalvaTix Setup manager when the card asks for it.
+    internal static class ManageUi
+    {
+        internal static void Status(ICardHost host)
+        {
+            if (StatusCard.Show("ZalvaTix", host))
+                Open(Path.Combine(Path.GetDirectoryName(Connect.AddinDir), "ZalvaTixSetup.exe"));
+        }
+
+        /// Opens a program or a folder as Explorer would; a failure is logged.
+        internal static void Open(string path)
+        {
+            try { Process.Start(new ProcessStartInfo(path) { UseShellExecute = true }); }
+            catch (Exception e) { Connect.LogError("manage: could not open " + path + ": " + e.Message); }
+        }
+    }
+
     // ---------------------------------------------------------------- update
 
     /// What the user is being asked to commit to, cached per check: the feed
@@ -54,7 +75,7 @@ namespace ZalvaTix
                 }
                 speak = full || inFlight == 1;
             }
-            if (speak && emit != null) emit(full ? Transfer.FullPackage : Transfer.Started);
+            if (speak && emit != null) emit(full ? Transfer.FullStarted : Transfer.DeltaStarted);
         }
 
         internal void Finished(bool arrivedHere)

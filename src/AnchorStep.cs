@@ -1,0 +1,7 @@
+namespace ZalvaTix;
+
+internal enum AnchorStep
+{
+  UseThisWindow,
+  UseTopOfBand
+}

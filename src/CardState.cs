@@ -1,0 +1,13 @@
+namespace ZalvaTix;
+
+internal enum CardState
+{
+  UpToDate,
+  Checking,
+  Available,
+  Waiting,
+  Downloading,
+  Preparing,
+  Downloaded,
+  Failed
+}

@@ -1,0 +1,8 @@
+namespace ZalvaTix;
+
+internal enum ClipVerdict
+{
+  Draw,
+  Clip,
+  Hide
+}

@@ -1,0 +1,8 @@
+namespace ZalvaTix;
+
+internal enum DeckWalk
+{
+  Yes,
+  No,
+  NoAnswer
+}
