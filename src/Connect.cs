@@ -18,7 +18,7 @@ namespace ZalvaTix
     [ProgId("ZalvaTix.Connect")]
     public class Connect : IDTExtensibility2
     {
-        internal const string CONF_DIST = "zalvatix.conf-dist";
+        private const string CONF_DIST = "zalvatix.conf-dist";
         private const string KEY_EDIT_BADGES = "edit-badges";
         private const string KEY_UPDATE_FEED = "update-feed";
         private const string DEFAULT_FEED = "https://zalvatix.com/addin/updates";

@@ -1,6 +1,7 @@
-// Stands in for Office's core types (Microsoft.Office.Core, office.dll) and for
-// Extensibility's IDTExtensibility2, the interface Office calls on a COM add-in.
-// Only the members ZalvaTix uses, with Office's own values.
+// Stands in, beside PowerPoint.cs, for the Office interop assemblies PowerPoint's add-ins
+// compile against: Office's core types (Microsoft.Office.Core) and Extensibility's
+// IDTExtensibility2, the interface PowerPoint calls on a COM add-in. Only the members
+// ZalvaTix uses, with Office's own values.
 using System;
 
 namespace Microsoft.Office.Core

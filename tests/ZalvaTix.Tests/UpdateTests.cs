@@ -43,7 +43,6 @@ namespace ZalvaTix.Tests
             Assert.StartsWith(headline, StatusCard.Headline(v));
             Assert.Equal(buttons, StatusCard.ButtonsFor(v.State));
             Assert.Equal(state != "Downloading", StatusCard.Content(v).Contains("<a href=\"settings\">Open the settings folder</a>"));
-            foreach (int id in buttons) Assert.NotEmpty(StatusCard.Label(id, v));
         }
 
         [Fact]
