@@ -82,7 +82,7 @@ namespace ZalvaTix
             // Newly shown, or hidden by something else: its place in the z-order is gone too.
             bool reanchor = !p.shown || !ops.PillVisible(p.hwnd);
             if (reanchor || !box.Same(p.box)) ops.Move(p.hwnd, box.left, box.top, w, h);
-            if (reanchor || box.Width != p.box.Width || box.Height != p.box.Height || dpi != p.regionDpi
+            if (box.Width != p.box.Width || box.Height != p.box.Height || dpi != p.regionDpi
                 || clipped != p.clipped || (clipped && !clip.Same(p.clip)))
                 ops.Region(p.hwnd, w, h, dpi, clipped, clip);
             if (reanchor) ops.Anchor(p.hwnd, owner);
