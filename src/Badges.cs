@@ -1623,7 +1623,7 @@ namespace ZalvaTix
 
         static void HideBadge(BadgeWin b)
         {
-            if (!b.visible) return;
+            if (!b.visible && !b.frameVisible) return;
             if (OursAndAlive(b.frame)) ShowWindow(b.frame, SW_HIDE);
             if (OursAndAlive(b.pill)) ShowWindow(b.pill, SW_HIDE);
             b.visible = false;

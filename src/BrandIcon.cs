@@ -87,29 +87,33 @@ namespace ZalvaTix
 
         private static IntPtr Load(string file)
         {
-            lock (cache) { if (cache.TryGetValue(file, out IntPtr hit)) return hit; }
-            IntPtr hicon = IntPtr.Zero;
-            try
+            // One lock for the whole load, so two callers start GDI+ once and make one icon.
+            lock (cache)
             {
-                if (gdipToken == IntPtr.Zero)
-                {
-                    StartupInput input = new StartupInput { GdiplusVersion = 1 };
-                    if (GdiplusStartup(out gdipToken, ref input, IntPtr.Zero) != 0) return IntPtr.Zero;
-                }
-                if (GdipCreateBitmapFromFile(file, out IntPtr bm) != 0 || bm == IntPtr.Zero)
-                    return IntPtr.Zero;
+                if (cache.TryGetValue(file, out IntPtr hit)) return hit;
+                IntPtr hicon = IntPtr.Zero;
                 try
                 {
-                    if (GdipCreateHICONFromBitmap(bm, out IntPtr icon) == 0) hicon = icon;
+                    if (gdipToken == IntPtr.Zero)
+                    {
+                        StartupInput input = new StartupInput { GdiplusVersion = 1 };
+                        if (GdiplusStartup(out gdipToken, ref input, IntPtr.Zero) != 0) return IntPtr.Zero;
+                    }
+                    if (GdipCreateBitmapFromFile(file, out IntPtr bm) != 0 || bm == IntPtr.Zero)
+                        return IntPtr.Zero;
+                    try
+                    {
+                        if (GdipCreateHICONFromBitmap(bm, out IntPtr icon) == 0) hicon = icon;
+                    }
+                    finally
+                    {
+                        GdipDisposeImage(bm);
+                    }
                 }
-                finally
-                {
-                    GdipDisposeImage(bm);
-                }
+                catch { hicon = IntPtr.Zero; }   // no GDI+ on this machine → the plain dot, not a dead add-in
+                cache[file] = hicon;
+                return hicon;
             }
-            catch { hicon = IntPtr.Zero; }   // no GDI+ on this machine → the plain dot, not a dead add-in
-            lock (cache) { cache[file] = hicon; }
-            return hicon;
         }
     }
 }

@@ -121,7 +121,7 @@ namespace ZalvaTix
             if (!w.settled) { w.retakesFailed = 0; return null; }
             // Re-take at most once per RETAKE_MS and at most MAX_RETAKES in a row.
             int now = nowMs.Invoke();
-            if (w.armedSlide != slideId) { w.armedSlide = slideId; w.lastRetake = 0; }
+            if (w.armedSlide != slideId) { w.armedSlide = slideId; w.lastRetake = 0; w.retakesFailed = 0; }
             if (w.lastRetake != 0 && now - w.lastRetake < RETAKE_MS) return null;
             if (w.retakesFailed >= MAX_RETAKES) return null;
             w.lastRetake = now;

@@ -119,6 +119,9 @@ namespace ZalvaTix
             public uint cxWidth;
         }
 
+        // TASKDIALOG_BUTTON is packed: the id, then the label's pointer.
+        private static readonly int ButtonStride = 4 + IntPtr.Size;
+
         private delegate int TaskDialogCallbackFn(IntPtr hwnd, uint msg, IntPtr wParam, IntPtr lParam, IntPtr refData);
         private delegate int TaskDialogIndirectFn(ref TASKDIALOGCONFIG cfg, out int button, out int radio, IntPtr verification);
 
@@ -511,11 +514,11 @@ namespace ZalvaTix
         {
             var defs = ButtonsFor(v.State);
             buttonCount = defs.Length;
-            buttons = defs.Length > 0 ? Marshal.AllocHGlobal(12 * defs.Length) : IntPtr.Zero;
+            buttons = defs.Length > 0 ? Marshal.AllocHGlobal(ButtonStride * defs.Length) : IntPtr.Zero;
             for (int i = 0; i < defs.Length; i++)
             {
-                Marshal.WriteInt32(buttons, i * 12, defs[i]);
-                Marshal.WriteIntPtr(buttons, i * 12 + 4, Marshal.StringToHGlobalUni(Label(defs[i], v)));
+                Marshal.WriteInt32(buttons, i * ButtonStride, defs[i]);
+                Marshal.WriteIntPtr(buttons, i * ButtonStride + 4, Marshal.StringToHGlobalUni(Label(defs[i], v)));
             }
 
             string footer = Footer(v);
@@ -564,7 +567,7 @@ namespace ZalvaTix
             if (buttons == IntPtr.Zero) return;
             for (int i = 0; i < count; i++)
             {
-                IntPtr s = Marshal.ReadIntPtr(buttons, i * 12 + 4);
+                IntPtr s = Marshal.ReadIntPtr(buttons, i * ButtonStride + 4);
                 if (s != IntPtr.Zero) Marshal.FreeHGlobal(s);
             }
             Marshal.FreeHGlobal(buttons);

@@ -150,12 +150,13 @@ namespace ZalvaTix.Tests
         private sealed class Pane : ICalibProbe
         {
             public bool slidePane, broken;
+            public int slide = 256;
             public double ax = 100;
             public int Takes;
             public int ActivePane() { return slidePane ? 1 : 6; }
             public void ActivateSlidePane() { slidePane = true; }
             public void RestorePane(int pane) { slidePane = pane == 1; }
-            public int SlideIdNow() { return 256; }
+            public int SlideIdNow() { return slide; }
             public int MonitorDpi() { return 96; }
             public bool TakeMap(out double ax, out double sx, out double ay, out double sy)
             {
@@ -174,7 +175,7 @@ namespace ZalvaTix.Tests
         private Calib Take(int tick, ScreenBox owner)
         {
             clock += Calibrations.RETAKE_MS;
-            return calibs.Take(new IntPtr(9), 256, 0, pane, owner, tick);
+            return calibs.Take(new IntPtr(9), pane.slide, 0, pane, owner, tick);
         }
 
         public BadgeRuleTests() { calibs = new Calibrations(() => clock, calibLog.Add); }
@@ -193,7 +194,7 @@ namespace ZalvaTix.Tests
         }
 
         [Fact]
-        public void AResizeIsReTakenOnceSteadyAndFailedReTakesStop()
+        public void AResizeIsReTakenOnceSteadyAndFailedReTakesStopUntilTheSlideChanges()
         {
             for (int t = 1; t <= 3; t++) Take(t, new ScreenBox(0, 0, 800, 600));
             var bigger = new ScreenBox(0, 0, 1000, 700);
@@ -208,6 +209,12 @@ namespace ZalvaTix.Tests
             var other = new ScreenBox(0, 0, 900, 700);
             for (int t = 7; t < 14; t++) Assert.Null(Take(t, other));
             Assert.Equal(2 + Calibrations.MAX_RETAKES, calibLog.Count);
+
+            // Another slide starts with no failures behind it.
+            pane.broken = false;
+            pane.slide = 257;
+            Assert.Null(Take(14, other));       // the slide is not steady yet
+            Assert.Equal(120, Take(15, other).ax);
         }
     }
 }
