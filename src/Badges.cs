@@ -198,7 +198,7 @@ namespace ZalvaTix
         static readonly Dictionary<int, IntPtr> fonts = new Dictionary<int, IntPtr>();
         static readonly Dictionary<IntPtr, bool> pillByHwnd = new Dictionary<IntPtr, bool>();
         static readonly WndProcFn wndProc = WndProc;
-        static Microsoft.Office.Interop.PowerPoint.Application app;
+        static PP.Application app;
         static PP.SlideShowWindow show;
         static bool showRunning;
         static IntPtr showHwnd;
@@ -249,11 +249,10 @@ namespace ZalvaTix
         static readonly Dictionary<uint, IntPtr> brushes = new Dictionary<uint, IntPtr>();
         static readonly Dictionary<string, IntPtr> shapeFonts = new Dictionary<string, IntPtr>();
 
-        const uint WM_DP_OPENCARD = 0x0400 + 1;  // WM_USER + 1: open the card on the app's own thread
+        const uint WM_OPEN_CARD = 0x0400 + 1;  // WM_USER + 1: open the card on the app's own thread
         const uint WS_EX_TOOLWINDOW = 0x00000080;
         const uint WS_EX_NOACTIVATE = 0x08000000;
-        static readonly string NOTE_OVERFLOW = "Not shown: too many ZalvaTix shapes" + "\n"
-            + "Only the first " + 8 + " on a slide are displayed";
+        const string NOTE_OVERFLOW = "Not shown: too many ZalvaTix shapes\nOnly the first 8 on a slide are displayed";
         const string NOTE_CONFLICT = "Conflict: several action links to the same poll\nThe last one to load wins";
         const string NOTE_EMPTY = "No link in this shape's Alt Text\nPaste the poll's presentation link there";
         const string NOTE_MALFORMED = "Not a link: expected a full https://... URL\nor the keyword \"info\"";
@@ -284,7 +283,7 @@ namespace ZalvaTix
                 case WM_ERASEBKGND:
                     if (IsUpdatePill(hwnd)) return new IntPtr(1);  // WM_PAINT paints all of it
                     break;
-                case WM_DP_OPENCARD:
+                case WM_OPEN_CARD:
                     // Posted by the pill's click, so the card opens outside the mouse message.
                     try { Connect.OpenStatusCard(); }
                     catch (Exception e) { Connect.LogError("badges: opening the card failed: " + e.Message); }
@@ -457,7 +456,7 @@ namespace ZalvaTix
                             {
                                 int hid = 0;
                                 foreach (IntPtr o in f.ours)
-                                    if (OursAndAlive(o)) { ShowWindowAsync(o, 0); hid++; }
+                                    if (OursAndAlive(o)) { ShowWindowAsync(o, SW_HIDE); hid++; }
                                 lock (watchLock) if (!hiddenByWatch.Contains(f.frame)) hiddenByWatch.Add(f.frame);
                                 Connect.Log("watch: frame " + f.frame + " left the screen - hid " + hid + " of ours");
                             }
@@ -617,8 +616,8 @@ namespace ZalvaTix
             if (clipByOwner.TryGetValue(owner, out e)) return e;
             e = default(ClipBound);
             RECT owf, prf;
-            IntPtr root = GetParent(owner);
-            if (root != IntPtr.Zero && GetPhysicalWindowRect(owner, out owf) && GetPhysicalWindowRect(root, out prf))
+            IntPtr parent = GetParent(owner);
+            if (parent != IntPtr.Zero && GetPhysicalWindowRect(owner, out owf) && GetPhysicalWindowRect(parent, out prf))
             {
                 e.known = true;
                 e.box = ChromeClip.Intersect(Box(owf), Box(prf));
@@ -636,8 +635,8 @@ namespace ZalvaTix
                     catch { }
                     RECT cR;
                     ScreenBox pane;
-                    bool padded = ChromeClip.PaneBound(GetPhysicalClientRect(owner, out cR) ? Box(cR) : Box(owf), split[0], split[1], sbw, sbh, out pane);
-                    e.box = ChromeClip.Refine(e.box, pane, padded);
+                    bool paneKnown = ChromeClip.PaneBound(GetPhysicalClientRect(owner, out cR) ? Box(cR) : Box(owf), split[0], split[1], sbw, sbh, out pane);
+                    e.box = ChromeClip.Refine(e.box, pane, paneKnown);
                 }
             }
             clipByOwner[owner] = e;
@@ -760,7 +759,7 @@ namespace ZalvaTix
                 textColor = COL_TEXT, ringColor = COL_ACCENT,
             };
             ReadShapeStyle(s, pxPerPt, ref d);
-            var b = new System.Text.StringBuilder();
+            var b = new StringBuilder();
             b.Append("&text=").Append(Uri.EscapeDataString("ZalvaTix · installed"));
             b.Append("&bg=").Append(Uri.EscapeDataString(Css(d.bgColor)));
             b.Append("&fg=").Append(Uri.EscapeDataString(Css(d.textColor)));
@@ -818,7 +817,7 @@ namespace ZalvaTix
                     Connect.LogError("badges: anchor create failed err=" + Marshal.GetLastWin32Error());
                     return;
                 }
-                SetTimer(anchor, (nuint)1, 250, IntPtr.Zero);
+                SetTimer(anchor, 1, 250, IntPtr.Zero);
                 StartWatchdog();
                 Connect.Log("badges: started");
             }
@@ -839,7 +838,7 @@ namespace ZalvaTix
             {
                 if (anchor != IntPtr.Zero)
                 {
-                    KillTimer(anchor, (nuint)1);
+                    KillTimer(anchor, 1);
                     if (OursAndAlive(anchor)) DestroyWindow(anchor);
                     anchor = IntPtr.Zero;
                 }
@@ -937,9 +936,8 @@ namespace ZalvaTix
                 }
             }
             catch { walked = false; markers.Clear(); }
-            int paneSlide = paneSlideId;
             SlideLook look = !walked ? SlideLook.NoAnswer : markers.Count > 0 ? SlideLook.Marker : SlideLook.NoMarker;
-            if (paneSlide != 0) decks.ObserveSlide(probe, paneSlide, look);
+            if (paneSlideId != 0) decks.ObserveSlide(probe, paneSlideId, look);
             if (look == SlideLook.Marker) Connect.PrewarmOverlay();
             if (markers.Count == 0) return;
 
@@ -1176,7 +1174,7 @@ namespace ZalvaTix
             if (pillLinkZone.TryGetValue(hwnd, out hit) && x >= hit.left && x < hit.right && y >= hit.top && y < hit.bottom)
             {
                 Connect.LogInfo("badges: update pill -> Status card");
-                PostMessageW(hwnd, WM_DP_OPENCARD, IntPtr.Zero, IntPtr.Zero);
+                PostMessageW(hwnd, WM_OPEN_CARD, IntPtr.Zero, IntPtr.Zero);
             }
         }
 
