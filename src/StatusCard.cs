@@ -153,7 +153,7 @@ namespace ZalvaTix
         [DllImport("user32.dll")] private static extern bool IsWindow(IntPtr hwnd);
         [DllImport("user32.dll")] private static extern bool EnumWindows(EnumWindowsProc cb, IntPtr param);
         [DllImport("user32.dll")] private static extern uint GetWindowThreadProcessId(IntPtr hwnd, out uint pid);
-        [DllImport("user32.dll", CharSet = CharSet.Unicode)] private static extern int GetClassNameW(IntPtr hwnd, System.Text.StringBuilder cls, int max);
+        [DllImport("user32.dll", CharSet = CharSet.Unicode)] private static extern int GetClassNameW(IntPtr hwnd, StringBuilder cls, int max);
         [DllImport("user32.dll", CharSet = CharSet.Unicode)] private static extern int MessageBoxW(IntPtr hwnd, string text, string caption, uint type);
         [DllImport("user32.dll", CharSet = CharSet.Unicode)] private static extern IntPtr SendMessageW(IntPtr hwnd, uint msg, IntPtr wParam, IntPtr lParam);
         [DllImport("user32.dll", CharSet = CharSet.Unicode, EntryPoint = "SendMessageW")]
@@ -163,7 +163,7 @@ namespace ZalvaTix
 
         private static string ClassOf(IntPtr hwnd)
         {
-            var sb = new System.Text.StringBuilder(64);
+            var sb = new StringBuilder(64);
             return GetClassNameW(hwnd, sb, sb.Capacity) > 0 ? sb.ToString() : "";
         }
 
@@ -239,7 +239,7 @@ namespace ZalvaTix
             // a mode flip is reading this for.
             string notice = h.Notice;
             return (notice != null ? notice + "\n\n" : "") + Explanation(h)
-                + (warn != null ? "\n\n⚠\uFE0F  " + warn : "");
+                + (warn != null ? "\n\n" + WARN_MARK + "  " + warn : "");
         }
 
         /// Empty: the warning has a place of its own.
@@ -381,7 +381,7 @@ namespace ZalvaTix
         internal static bool manageWanted;
         /// The test seam for what the open card did: each navigation,
         /// progress step and text update, with its argument.
-        internal static System.Action<string, string> Ops = null;
+        internal static Action<string, string> Ops = null;
         private static volatile bool isOpen;
         private static nint openHwnd;
 
@@ -392,7 +392,7 @@ namespace ZalvaTix
         /// Returns true when the caller should open the Setup manager.
         /// onOpening runs on the caller's thread once the reentry guard has
         /// let the card through, before the dialog starts.
-        public static bool Show(string title, ICardHost cardHost, System.Action onOpening = null)
+        public static bool Show(string title, ICardHost cardHost, Action onOpening = null)
         {
             if (isOpen)
             {
@@ -425,8 +425,8 @@ namespace ZalvaTix
                 manageWanted = false;
                 try
                 {
-                    IntPtr comctl = GetProcAddress(GetModuleHandleW("comctl32.dll"), "TaskDialogIndirect");
-                    if (comctl == IntPtr.Zero)
+                    IntPtr taskDialogProc = GetProcAddress(GetModuleHandleW("comctl32.dll"), "TaskDialogIndirect");
+                    if (taskDialogProc == IntPtr.Zero)
                     {
                         // Without version 6 of the common controls there is no
                         // TaskDialogIndirect, so that version is activated for
@@ -434,22 +434,22 @@ namespace ZalvaTix
                         var ctx = new ACTCTX { cbSize = Marshal.SizeOf<ACTCTX>(), dwFlags = ACTCTX_FLAG_RESOURCE_NAME_VALID, lpSource = System.IO.Path.Combine(Environment.SystemDirectory, "shell32.dll"), lpResourceName = new IntPtr(124) };
                         actctx = CreateActCtxW(ref ctx);
                         activated = actctx != new IntPtr(-1) && ActivateActCtx(actctx, out cookie);
-                        if (activated) comctl = GetProcAddress(LoadLibraryW("comctl32.dll"), "TaskDialogIndirect");
+                        if (activated) taskDialogProc = GetProcAddress(LoadLibraryW("comctl32.dll"), "TaskDialogIndirect");
                     }
 
-                    if (comctl != IntPtr.Zero)
+                    if (taskDialogProc != IntPtr.Zero)
                     {
-                        var view0 = CardView.Of(host);
-                        shown = view0.State;
+                        var view = CardView.Of(host);
+                        shown = view.State;
                         shownPercent = -1;
-                        shownText = Content(view0);
-                        shownHead = Headline(view0);
-                        shownButtons = ButtonText(view0);
+                        shownText = Content(view);
+                        shownHead = Headline(view);
+                        shownButtons = ButtonText(view);
                         callbackRef = Callback;
-                        var cfg = BuildConfig(view0, shownText, shownHead, out buttons, out buttonCount);
+                        var cfg = BuildConfig(view, shownText, shownHead, out buttons, out buttonCount);
                         cfg.pfCallback = Marshal.GetFunctionPointerForDelegate(callbackRef);
 
-                        var td = Marshal.GetDelegateForFunctionPointer<TaskDialogIndirectFn>(comctl);
+                        var td = Marshal.GetDelegateForFunctionPointer<TaskDialogIndirectFn>(taskDialogProc);
                         // Modal to the viewer this came from, not merely born over it: an
                         // SDI window still lets you click back onto the original. The
                         // frames are re-enabled on every way out, including an exception
@@ -485,15 +485,15 @@ namespace ZalvaTix
                 // The modal fallback when the task dialog could not be shown.
                 try
                 {
-                    var view1 = CardView.Of(host);
-                    string warn = view1.StaleConfigFooter;
+                    var view = CardView.Of(host);
+                    string warn = view.StaleConfigFooter;
                     var owner = GetActiveWindow();
                     var parked = DisableOtherFrames(owner);
                     try
                     {
                         int r = MessageBoxW(owner,
-                            Headline(view1) + "\n\n" + Explanation(view1) + "\n\n"
-                            + view1.Diagnostics
+                            Headline(view) + "\n\n" + Explanation(view) + "\n\n"
+                            + view.Diagnostics
                             + (warn != null ? "\n\n" + warn : "")
                             + "\n\nOpen the ZalvaTix Setup manager?",
                             title, MB_YESNO | (warn != null ? MB_ICONWARNING : MB_ICONINFORMATION));
@@ -556,7 +556,7 @@ namespace ZalvaTix
         /// them.
         internal static string ButtonText(CardView v)
         {
-            var sb = new System.Text.StringBuilder();
+            var sb = new StringBuilder();
             foreach (var id in ButtonsFor(v.State))
                 sb.Append(id).Append(':').Append(Label(id, v)).Append('\n');
             return sb.ToString();
