@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Runtime.InteropServices;
 
 namespace ZalvaTix
 {
@@ -16,7 +17,7 @@ namespace ZalvaTix
         private static IntPtr gdipToken;
         private static readonly Dictionary<string, IntPtr> cache = new Dictionary<string, IntPtr>();
 
-        [System.Runtime.InteropServices.StructLayout(System.Runtime.InteropServices.LayoutKind.Sequential)]
+        [StructLayout(LayoutKind.Sequential)]
         private struct StartupInput
         {
             public uint GdiplusVersion;
@@ -25,13 +26,13 @@ namespace ZalvaTix
             public int SuppressExternalCodecs;
         }
 
-        [System.Runtime.InteropServices.DllImport("gdiplus.dll", EntryPoint = "GdiplusStartup")]
+        [DllImport("gdiplus.dll", EntryPoint = "GdiplusStartup")]
         private static extern int GdiplusStartup(out IntPtr token, ref StartupInput input, IntPtr output);
-        [System.Runtime.InteropServices.DllImport("gdiplus.dll", EntryPoint = "GdipCreateBitmapFromFile", CharSet = System.Runtime.InteropServices.CharSet.Unicode)]
+        [DllImport("gdiplus.dll", EntryPoint = "GdipCreateBitmapFromFile", CharSet = CharSet.Unicode)]
         private static extern int GdipCreateBitmapFromFile(string filename, out IntPtr bitmap);
-        [System.Runtime.InteropServices.DllImport("gdiplus.dll", EntryPoint = "GdipCreateHICONFromBitmap")]
+        [DllImport("gdiplus.dll", EntryPoint = "GdipCreateHICONFromBitmap")]
         private static extern int GdipCreateHICONFromBitmap(IntPtr bitmap, out IntPtr hicon);
-        [System.Runtime.InteropServices.DllImport("gdiplus.dll", EntryPoint = "GdipDisposeImage")]
+        [DllImport("gdiplus.dll", EntryPoint = "GdipDisposeImage")]
         private static extern int GdipDisposeImage(IntPtr image);
 
         // True for the bundled badged variants, false for anything else.

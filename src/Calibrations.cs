@@ -168,15 +168,14 @@ namespace ZalvaTix
         {
             if (w.confirms >= MAX_CONFIRMS) { w.provisional = false; return; }
             w.confirms++;
-            double ax0 = w.wasAx, ay0 = w.wasAy, sx0 = w.wasSx;
             int oldPane = probe.ActivePane();
             probe.ActivateSlidePane();
             bool taken = TakeMap(w, slideId, paneLayout, probe, ownerNow, monDpi, tick);
             if (taken && !StillOnSlide(w, slideId, probe)) taken = false;
             probe.RestorePane(oldPane);
             if (!taken) return;
-            if (Math.Abs(w.map.ax - ax0) < 1.0 && Math.Abs(w.map.ay - ay0) < 1.0 &&
-                Math.Abs(w.map.sx - sx0) <= sx0 / 200.0)
+            if (Math.Abs(w.map.ax - w.wasAx) < 1.0 && Math.Abs(w.map.ay - w.wasAy) < 1.0 &&
+                Math.Abs(w.map.sx - w.wasSx) <= w.wasSx / 200.0)
                 w.provisional = false;
             else
             {

@@ -15,7 +15,7 @@ namespace ZalvaTix
 
         internal static bool Empty(ScreenBox b)
         {
-            return b.right <= b.left || !(b.bottom > b.top);
+            return b.right <= b.left || b.bottom <= b.top;
         }
 
         // Show / clip / hide, from what is known about one window.
